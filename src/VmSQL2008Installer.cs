@@ -81,22 +81,35 @@ namespace VmSQL2008Installer
             proc.StartInfo.RedirectStandardOutput = true;
             proc.StartInfo.CreateNoWindow = true;
 
-            // Waits up to five minutes for other Windows Installer work to finish before starting,
-            // so this install does not collide with it.
-            GeneralUtilProvider.WaitForInstallerServiceToBeFree(new TimeSpan(0, 5, 0));
+            try
+            {
+                // Waits up to five minutes for other Windows Installer work to finish before starting,
+                // so this install does not collide with it.
+                GeneralUtilProvider.WaitForInstallerServiceToBeFree(new TimeSpan(0, 5, 0));
 
-            proc.Start();
-            // Standard output is drained before WaitForExit. If the installer filled the
-            // redirected pipe and no one read it, the installer would block and the wait would
-            // never return.
-            proc.StandardOutput.ReadToEnd();
-            proc.WaitForExit();
+                proc.Start();
+                // Standard output is drained before WaitForExit. If the installer filled the
+                // redirected pipe and no one read it, the installer would block and the wait would
+                // never return.
+                proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
 
-            Thread.Sleep(2000);
+                Thread.Sleep(2000);
 
-            // The installer process can exit while its installer work is still running, so this
-            // waits again before the instance is checked.
-            GeneralUtilProvider.WaitForInstallerServiceToBeFree(new TimeSpan(0, 5, 0));
+                // The installer process can exit while its installer work is still running, so this
+                // waits again before the instance is checked.
+                GeneralUtilProvider.WaitForInstallerServiceToBeFree(new TimeSpan(0, 5, 0));
+            }
+            catch (Exception)
+            {
+                // Stops the progress thread, which would otherwise wait for a completion that never comes.
+                m_bInstallCompleted = true;
+                throw;
+            }
+            finally
+            {
+                proc.Dispose();
+            }
 
             //There seems to be a posiblility that the installer's cancelled or exited even when succesful.
             //To prevent clumsy situations, we check afterwards if SQL Server has installed
@@ -168,6 +181,7 @@ namespace VmSQL2008Installer
                 if (xContext != null)
                 {
                     xContext.Undo();
+                    xContext.Dispose();
                 }
             }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using VmSetupWizardTypes.Global;
 using VmSetupWizardTypes.Interfaces;
 using VmSetupWizardUtil;
@@ -41,6 +43,34 @@ namespace Tests
                                                         ProgressEvent.ProgressEventFlags.OVERWRITESUBMSG));
                 Assert.Contains(lstEvents, progressEvent => progressEvent.IsStep);
             }
+        }
+
+        /// <summary>
+        /// When the installer can't be started, Install throws and its progress thread stops reporting.
+        /// </summary>
+        [Fact]
+        public void Install_InstallerMissing_ThrowsAndStopsProgress()
+        {
+            string strInstallerPath = Path.Combine(GeneralUtilProvider.RootPath, "Redistr", "x64", "SQLEXPR_x64_ENU.exe");
+            int nEvents = 0;
+            ISetupStagePrereqEngine stage = (ISetupStagePrereqEngine)Activator.CreateInstance(
+                Type.GetType("VmSQL2008Installer.VmSQL2008Installer, VmSQL2008Installer", true));
+            stage.ProgressEventFunction = progressEvent => Interlocked.Increment(ref nEvents);
+            stage.Initialize(new List<object> { "SQLEXPRESS", "HOST\\admin", "secret" });
+            File.Move(strInstallerPath, strInstallerPath + ".moved");
+            try
+            {
+                Assert.Throws<Win32Exception>(() => stage.Install());
+            }
+            finally
+            {
+                File.Move(strInstallerPath + ".moved", strInstallerPath);
+            }
+
+            Thread.Sleep(1500);
+            int nEventsAfterStop = Volatile.Read(ref nEvents);
+            Thread.Sleep(1500);
+            Assert.Equal(nEventsAfterStop, Volatile.Read(ref nEvents));
         }
     }
 }
